@@ -83,7 +83,7 @@ namespace FenvaRia.ApexWatch.Core
 		public List<float> X { get; set; } = new List<float>();
 		public List<float> Y { get; set; } = new List<float>();
 		public List<float> Z { get; set; } = new List<float>();
-		public List<float> Speed { get; set; } = new List<float>(); // m/s
+		public List<float> Speed { get; set; } = new List<float>(); // km/h
 		public List<int> Pit { get; set; } = new List<int>();
 		public List<float> Yaw { get; set; } = new List<float>();
 

@@ -352,7 +352,7 @@ namespace FenvaRia.ApexWatch.UI
                 if (value == null || value == Settings.ActiveProfileId) return;
                 string id = value;
                 System.Windows.Application.Current?.Dispatcher.BeginInvoke(
-                    (Action)(() => _plugin.SwitchProfile(id, manual: false)));
+                    (Action)(() => _plugin.SwitchProfile(id, automatic: false)));
             }
         }
 
@@ -565,13 +565,13 @@ namespace FenvaRia.ApexWatch.UI
 
         public bool IsWifiMode
         {
-            get { return Settings.Mode == VitalsConnectionMode.WiFi; }
+            get { return Settings.Mode == VitalsConnectionMode.Wifi; }
             set
             {
                 // Radio buttons also push false when they are unchecked. Only the true side acts,
                 // so each click switches the mode exactly once.
                 if (!value) return;
-                _plugin.SetConnectionMode(VitalsConnectionMode.WiFi);
+                _plugin.SetConnectionMode(VitalsConnectionMode.Wifi);
                 RaiseModeChanged();
             }
         }
