@@ -135,7 +135,7 @@ namespace FenvaRia.ApexWatch.Core.Security
             return d == 0;
         }
 
-        static byte[] Hex(string s)
+        internal static byte[] Hex(string s)
         {
             var b = new byte[s.Length / 2];
             for (int i = 0; i < b.Length; i++)
