@@ -52,9 +52,7 @@ namespace FenvaRia.ApexWatch.Core
             {
                 JObject info = JObject.Parse(await GetStringAsync(ServerUrl).ConfigureAwait(false));
                 string version = ((string)info["version"] ?? "").Trim();
-                bool newer = Version.TryParse(version, out Version latest)
-                    && Version.TryParse(ApexWatchPlugin.Version, out Version current)
-                    && Normalize(latest) > Normalize(current);
+                bool newer = Version.TryParse(version, out Version latest) && Normalize(latest) > Normalize(Current);
                 lock (_lock)
                 {
                     LatestVersion = version;
@@ -79,7 +77,7 @@ namespace FenvaRia.ApexWatch.Core
                 string file = Path.Combine(Path.GetTempPath(), string.IsNullOrEmpty(name) ? "ApexWatchSetup.exe" : name);
                 using (var client = new WebClient())
                 {
-                    client.Headers[HttpRequestHeader.UserAgent] = "ApexWatch-Plugin/" + ApexWatchPlugin.Version;
+                    client.Headers[HttpRequestHeader.UserAgent] = "ApexWatch-Plugin/" + Current.ToString(3);
                     await client.DownloadFileTaskAsync(source, file).ConfigureAwait(false);
                 }
                 PluginLog.Info("Update " + LatestVersion + " downloaded: starting the installer.");
@@ -124,6 +122,12 @@ namespace FenvaRia.ApexWatch.Core
             catch (Exception ex) { PluginLog.Warn("Update change handler: " + ex.Message); }
         }
 
+        /// <summary>
+        /// The running version (ApexWatchPlugin.Version in full): read from this assembly, so the
+        /// check does not load the WPF plugin class.
+        /// </summary>
+        private static Version Current => typeof(UpdateChecker).Assembly.GetName().Version;
+
         private static Version Normalize(Version v)
         {
             return new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
@@ -137,7 +141,7 @@ namespace FenvaRia.ApexWatch.Core
             req.Method = "GET";
             req.AllowAutoRedirect = true;
             req.Timeout = 20000;
-            req.UserAgent = "ApexWatch-Plugin/" + ApexWatchPlugin.Version;
+            req.UserAgent = "ApexWatch-Plugin/" + Current.ToString(3);
             using (HttpWebResponse response = (HttpWebResponse)await req.GetResponseAsync().ConfigureAwait(false))
             using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 return await reader.ReadToEndAsync().ConfigureAwait(false);
