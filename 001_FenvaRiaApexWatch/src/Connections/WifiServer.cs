@@ -30,6 +30,7 @@ namespace FenvaRia.ApexWatch.Connections
         private TcpListener _listener;
         private UdpClient _udp;
         private Timer _thirdPartyTimer;
+        private volatile string _thirdPartyKey;
         private volatile bool _disposed;
 
         public WifiServer(VitalsState state, int tcpPort, int discoveryPort)
@@ -198,23 +199,28 @@ namespace FenvaRia.ApexWatch.Connections
             _state.SetConnected("Wi-Fi", name, Loc.F("st_wifi_connected_fmt", name), "id:" + watchId.ToString("X8"));
             PluginLog.Info("Wi-Fi: connected to " + name + " (id " + watchId.ToString("X8") + ")");
 
-            while (true)
+            // A line without a heart rate is ignored; the link ends after WifiClientTimeout without a valid one.
+            DateTime lastValid = DateTime.UtcNow;
+            while (!_disposed)
             {
-                JObject line = ParseLine(await ReadLineAsync(client, reader, token).ConfigureAwait(false));
-                if (line == null || _disposed) break;
-                int? hr = (int?)line["hr"];
-                if (hr.HasValue) _state.ReportHeartRate(hr.Value, ((bool?)line["contact"] ?? hr.Value > 0) && hr.Value > 0);
-                int? bat = (int?)line["bat"];
-                if (bat.HasValue) _state.ReportBattery(bat.Value);
+                TimeSpan left = WvProtocol.WifiClientTimeout - (DateTime.UtcNow - lastValid);
+                string text = left > TimeSpan.Zero ? await ReadLineAsync(client, reader, token, left).ConfigureAwait(false) : null;
+                if (text == null || _disposed) break;
+                JObject line = ParseLine(text);
+                if (line?["hr"]?.Type != JTokenType.Integer) continue;
+                lastValid = DateTime.UtcNow;
+                int hr = (int)line["hr"];
+                _state.ReportHeartRate(hr, (line["contact"]?.Type == JTokenType.Boolean ? (bool)line["contact"] : hr > 0) && hr > 0);
+                if (line["bat"]?.Type == JTokenType.Integer) _state.ReportBattery((int)line["bat"]);
             }
             MarkDisconnected();
         }
 
-        /// <summary>The next line that parses as a JSON object, or null at the end, on a timeout or on garbage.</summary>
-        private static async Task<string> ReadLineAsync(TcpClient client, StreamReader reader, CancellationToken token)
+        /// <summary>The next line, or null at the end of the stream or after the timeout (which closes the client).</summary>
+        private static async Task<string> ReadLineAsync(TcpClient client, StreamReader reader, CancellationToken token, TimeSpan? timeout = null)
         {
             Task<string> read = reader.ReadLineAsync();
-            Task done = await Task.WhenAny(read, Task.Delay(WvProtocol.WifiClientTimeout, token)).ConfigureAwait(false);
+            Task done = await Task.WhenAny(read, Task.Delay(timeout ?? WvProtocol.WifiClientTimeout, token)).ConfigureAwait(false);
             if (done == read) return await read.ConfigureAwait(false);
             client.Close();   // ends the pending read
             return null;
@@ -232,6 +238,7 @@ namespace FenvaRia.ApexWatch.Connections
         {
             if (_disposed || reading == null) return;
             string name = string.IsNullOrWhiteSpace(reading.Device) ? reading.Brand : reading.Device;
+            _thirdPartyKey = reading.DeviceKey;
             _state.SetConnected("Wi-Fi", name, Loc.F("st_tp_connected_fmt", name, Loc.F("tp_via_phone_fmt", via)), reading.DeviceKey);
             _state.ReportHeartRate(reading.HeartRate, reading.Contact);
             _state.ReportBattery(reading.Battery);
@@ -239,7 +246,11 @@ namespace FenvaRia.ApexWatch.Connections
             {
                 if (_disposed) return;
                 if (_thirdPartyTimer == null)
-                    _thirdPartyTimer = new Timer(_ => MarkDisconnected(), null, Timeout.Infinite, Timeout.Infinite);
+                    _thirdPartyTimer = new Timer(_ =>
+                    {
+                        // Only while that watch is still the one connected.
+                        if (_state.Current.Connected && _state.Current.DeviceKey == _thirdPartyKey) MarkDisconnected();
+                    }, null, Timeout.Infinite, Timeout.Infinite);
                 _thirdPartyTimer.Change(WvProtocol.WifiClientTimeout, Timeout.InfiniteTimeSpan);
             }
         }

@@ -18,14 +18,14 @@ namespace FenvaRia.ApexWatch.Overlay
         private static readonly string[] Families =
         {
             "Segoe UI", "Segoe UI Semibold", "Segoe UI Black", "Arial", "Arial Black", "Calibri", "Cambria",
-            "Bahnschrift", "Segoe UI", "Consolas", "Courier New", "Georgia", "Impact", "Lucida Console",
+            "Bahnschrift", "Segoe UI Semilight", "Consolas", "Courier New", "Georgia", "Impact", "Lucida Console",
             "Tahoma", "Trebuchet MS", "Verdana", "Times New Roman", "Franklin Gothic Medium", "Candara", "Corbel",
         };
 
         public static List<string> DisplayNames()
         {
             var names = new List<string> { Loc.T("ov_font_default") };
-            for (int i = 1; i < Families.Length; i++) names.Add(i == 8 ? Families[i] + " (Regular)" : Families[i]);
+            for (int i = 1; i < Families.Length; i++) names.Add(Families[i]);
             return names;
         }
 
