@@ -38,8 +38,9 @@ namespace FenvaRia.ApexWatch.Overlay
             ResizeMode = ResizeMode.NoResize;
             SizeToContent = SizeToContent.WidthAndHeight;
             WindowStartupLocation = WindowStartupLocation.Manual;
-            // Settings are applied once the handle exists (the plugin creates it hidden).
-            SourceInitialized += (s, e) => ApplySettings();
+            // Settings are applied once the handle exists (the plugin creates it hidden), after
+            // EnsureHandle has returned.
+            SourceInitialized += (s, e) => Dispatcher.BeginInvoke(new Action(ApplySettings));
             MouseLeftButtonDown += OnMouseDown;
             _timer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(40) };
             _timer.Tick += (s, e) => Tick();
