@@ -39,10 +39,7 @@ namespace FenvaRia.ApexWatch.Core
 
         public bool IsRecording { get { lock (_lock) return _session != null; } }
 
-        public double CurrentDurationSeconds
-        {
-            get { lock (_lock) return _session != null && _session.Count > 0 ? _session.T[_session.Count - 1] : 0; }
-        }
+        public double CurrentDurationSeconds { get { lock (_lock) return DurationLocked(); } }
 
         public double CurrentKcal { get { lock (_lock) return _session != null ? _kcal : 0; } }
 
@@ -52,10 +49,16 @@ namespace FenvaRia.ApexWatch.Core
             {
                 lock (_lock)
                 {
-                    double seconds = _session != null && _session.Count > 0 ? _session.T[_session.Count - 1] : 0;
+                    double seconds = DurationLocked();
                     return seconds > 0 ? _kcal * 3600.0 / seconds : 0;
                 }
             }
+        }
+
+        /// <summary>Time of the last sample of the running session, 0 when idle.</summary>
+        private double DurationLocked()
+        {
+            return _session != null && _session.Count > 0 ? _session.T[_session.Count - 1] : 0;
         }
 
         /// <summary>A session was written: its data (with stats and calories) and its file.</summary>

@@ -79,6 +79,7 @@ namespace FenvaRia.ApexWatch.Overlay
             foreach (TextBlock t in new[] { _hrValue, _hrLabel, _kcalValue, _kcalLabel }) t.FontFamily = font;
             _hrValue.FontSize = _kcalValue.FontSize = s.OverlayValueSize;
             _hrLabel.FontSize = _kcalLabel.FontSize = s.OverlayLabelSize;
+            _kcalLabel.Text = Loc.T("ov_kcal_unit");
             _hrValue.Margin = _kcalValue.Margin = new Thickness(s.OverlayValueSize * 0.2, 0, s.OverlayValueSize * 0.15, 0);
             _heart.Width = _heart.Height = _flame.Width = _flame.Height = s.OverlayValueSize * 0.8;
             _hrValue.Foreground = _kcalValue.Foreground = BrushOf(ParseColor(s.OverlayValueColor, Colors.White));
@@ -126,7 +127,6 @@ namespace FenvaRia.ApexWatch.Overlay
 
             double kcal = Plugin.Recorder != null ? Plugin.Recorder.CurrentKcal : 0;
             _kcalValue.Text = Math.Round(kcal).ToString("0", Loc.Culture);
-            _kcalLabel.Text = Loc.T("ov_kcal_unit");
 
             Animate(s, hr, now);
             base.Tick();
