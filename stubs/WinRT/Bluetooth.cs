@@ -81,8 +81,9 @@ namespace Windows.Devices.Bluetooth
         {
             if (_device.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
                 return Task.FromResult(new GattDeviceServicesResult(GattCommunicationStatus.Unreachable, new GattDeviceService[0]));
+            // As on Windows, each request gets new service objects, which share the placed characteristics.
             return Task.FromResult(new GattDeviceServicesResult(GattCommunicationStatus.Success,
-                _device.Services.Where(s => s.Uuid == uuid).ToList()));
+                _device.Services.Where(s => s.Uuid == uuid).Select(s => s.Open()).ToList()));
         }
 
         public void Dispose() { lock (_device) _device.Disposals++; }
@@ -104,6 +105,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public sealed class GattDeviceService : IDisposable
     {
         private readonly List<GattCharacteristic> _characteristics;
+        private readonly GattDeviceService _placed;
 
         public GattDeviceService(Guid uuid, params GattCharacteristic[] characteristics)
         {
@@ -111,8 +113,18 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             _characteristics = characteristics.ToList();
         }
 
+        private GattDeviceService(GattDeviceService placed) : this(placed.Uuid, placed._characteristics.ToArray())
+        {
+            _placed = placed;
+        }
+
         public Guid Uuid { get; }
         public bool IsDisposed { get; private set; }
+
+        /// <summary>How many of the service objects handed out for this placed service were disposed.</summary>
+        public int Releases { get; private set; }
+
+        internal GattDeviceService Open() { return new GattDeviceService(this); }
 
         public Task<GattCharacteristicsResult> GetCharacteristicsForUuidAsync(Guid uuid, BluetoothCacheMode mode)
         {
@@ -121,7 +133,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
                 _characteristics.Where(c => c.Uuid == uuid).ToList()));
         }
 
-        public void Dispose() { IsDisposed = true; }
+        public void Dispose()
+        {
+            IsDisposed = true;
+            if (_placed != null) lock (_placed) _placed.Releases++;
+        }
     }
 
     public sealed class GattCharacteristic

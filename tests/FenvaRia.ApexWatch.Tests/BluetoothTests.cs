@@ -77,13 +77,15 @@ namespace FenvaRia.ApexWatch.Tests
             {
                 client.Start();
                 var clock = Stopwatch.StartNew();
-                while (watch.Disposals == 0 && clock.Elapsed < TimeSpan.FromSeconds(10)) Thread.Sleep(50);
+                // The client tries a refused watch again (3 s later) with a new nonce.
+                while (watch.Disposals < 2 && clock.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(50);
 
                 Assert.Contains(Loc.T("st_auth_rejected"), state.Current.StatusText);
                 Assert.False(state.Current.Connected);
-                Assert.Equal(16, auth.Written[0].Length);
-                Assert.Equal(1, watch.Disposals);
-                Assert.True(watch.Services[0].IsDisposed);
+                Assert.Equal(2, auth.Written.Count);
+                Assert.Equal(16, auth.Written[1].Length);
+                Assert.NotEqual(auth.Written[0], auth.Written[1]);
+                Assert.Equal(2, watch.Services[0].Releases);
             }
             finally { client.Dispose(); }
         }
