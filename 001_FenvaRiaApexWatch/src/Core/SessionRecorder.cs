@@ -194,16 +194,16 @@ namespace FenvaRia.ApexWatch.Core
             string folder = Folder;
             int max = MaxStoredSessions;
             KcalProfile profile = Profile;
+            // The session is detached, so nothing else touches it: it is completed and saved as it is.
             return () =>
             {
-                SessionData snapshot = session.DeepCopy();
-                snapshot.ComputeStats();
-                snapshot.Kcal = kcal;
-                snapshot.KcalProfile = profile != null ? profile.Summary : "";
-                SessionStore.Save(snapshot, path);
+                session.ComputeStats();
+                session.Kcal = kcal;
+                session.KcalProfile = profile != null ? profile.Summary : "";
+                SessionStore.Save(session, path);
                 SessionStore.Prune(folder, max);
                 PluginLog.Info("Session saved: " + Path.GetFileName(path));
-                SessionSaved?.Invoke(snapshot, path);
+                SessionSaved?.Invoke(session, path);
                 NotifySessionsChanged();
             };
         }
