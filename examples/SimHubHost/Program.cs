@@ -11,6 +11,8 @@ namespace SimHubHost
 {
     public static class Program
     {
+        private const double LapSeconds = 90;
+
         [STAThread]
         public static void Main()
         {
@@ -19,7 +21,7 @@ namespace SimHubHost
             plugin.PluginManager = manager;
             plugin.Init(manager);
 
-            // One car on one track: a 90 s lap, the track position and lap moving with time.
+            // One car on one track: a lap of LapSeconds, the track position and lap moving with time.
             DateTime start = DateTime.UtcNow;
             var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1000.0 / 60) };
             timer.Tick += (s, e) =>
@@ -34,10 +36,10 @@ namespace SimHubHost
                         TrackName = "monza",
                         CarModel = "GT3",
                         SessionTypeName = "Practice",
-                        CurrentLap = 1 + (int)(seconds / 90),
-                        TrackPositionPercent = seconds % 90 / 90,
+                        CurrentLap = 1 + (int)(seconds / LapSeconds),
+                        TrackPositionPercent = seconds % LapSeconds / LapSeconds,
                         SpeedKmh = 160 + 60 * Math.Sin(seconds / 5),
-                        LastLapTime = seconds < 90 ? TimeSpan.Zero : TimeSpan.FromSeconds(90),
+                        LastLapTime = seconds < LapSeconds ? TimeSpan.Zero : TimeSpan.FromSeconds(LapSeconds),
                     },
                 };
                 plugin.DataUpdate(manager, ref data);
