@@ -261,10 +261,10 @@ namespace FenvaRia.ApexWatch
             // Wraps any integer into 0..3, including negatives: -1 becomes 3 and 5 becomes 1.
             TrackMapRotation = ((TrackMapRotation % 4) + 4) % 4;
 
-            if (OverlayScale < 0.5 || OverlayScale > 3.0)
+            if (double.IsNaN(OverlayScale) || OverlayScale < 0.5 || OverlayScale > 3.0)
                 OverlayScale = 1.0;
 
-            if (OverlayBackgroundOpacity < 0 || OverlayBackgroundOpacity > 1)
+            if (double.IsNaN(OverlayBackgroundOpacity) || OverlayBackgroundOpacity < 0 || OverlayBackgroundOpacity > 1)
                 OverlayBackgroundOpacity = 0.55;
 
             OverlayBorderColor = HeartRateZones.TryParseColor(OverlayBorderColor, out var borderColor)

@@ -79,6 +79,14 @@ namespace FenvaRia.ApexWatch.Tests
             Assert.StartsWith("HTTP/1.1 403", post);
             Assert.Contains("\"err\":\"sig\"", post);
             Assert.False(_state.Current.Connected);
+
+            using (var client = new TcpClient("127.0.0.1", _tcpPort))
+            {
+                byte[] partial = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: pc\r\n");
+                client.GetStream().Write(partial, 0, partial.Length);
+                client.ReceiveTimeout = 15000;
+                Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));   // the server hangs up after its 5 s timeout
+            }
         }
 
         private static string Exchange(StreamWriter writer, StreamReader reader, string line)

@@ -19,7 +19,8 @@ namespace FenvaRia.ApexWatch.Connections
 
         /// <summary>
         /// Serves exactly one request per connection and always closes the client. Timeouts of 5 s
-        /// cap how long a slow client can hold the socket.
+        /// cap how long a slow client can hold the socket; the reads are synchronous because the
+        /// receive timeout does not apply to asynchronous ones.
         /// </summary>
         public static async Task HandleAsync(TcpClient client, WifiServer server)
         {
@@ -41,7 +42,7 @@ namespace FenvaRia.ApexWatch.Connections
                 // than rejected.
                 while (head.Length < MaxHeader)
                 {
-                    if (await stream.ReadAsync(one, 0, 1).ConfigureAwait(false) <= 0) return;
+                    if (stream.Read(one, 0, 1) <= 0) return;
                     head.WriteByte(one[0]);
                     tail = (tail << 8) | one[0];
                     if (tail == 0x0D0A0D0A) break;
@@ -70,8 +71,8 @@ namespace FenvaRia.ApexWatch.Connections
 
                 if (method == "GET" || method == "HEAD")
                 {
-                    // GET and HEAD answer any path with the discovery JSON.
-                    await RespondAsync(stream, 200, "{\"ok\":true,\"app\":\"ApexWatch\",\"proto\":" + 2 + "}").ConfigureAwait(false);
+                    // GET and HEAD answer any path with the discovery JSON; HEAD gets its headers only.
+                    await RespondAsync(stream, 200, "{\"ok\":true,\"app\":\"ApexWatch\",\"proto\":" + 2 + "}", method == "HEAD").ConfigureAwait(false);
                     return;
                 }
                 if (method == "OPTIONS")
@@ -97,7 +98,7 @@ namespace FenvaRia.ApexWatch.Connections
                 int read = 0;
                 while (read < length)
                 {
-                    int r = await stream.ReadAsync(body, read, length - read).ConfigureAwait(false);
+                    int r = stream.Read(body, read, length - read);
                     // A connection closed before the full declared body ends the exchange without
                     // a reply.
                     if (r <= 0) return;
@@ -131,7 +132,7 @@ namespace FenvaRia.ApexWatch.Connections
             }
         }
 
-        private static async Task RespondAsync(Stream stream, int code, string json)
+        private static async Task RespondAsync(Stream stream, int code, string json, bool headersOnly = false)
         {
             // Any code not listed gets the reason phrase "Error".
             string reason = code == 200 ? "OK" : code == 204 ? "No Content" : code == 403 ? "Forbidden" : code == 404 ? "Not Found" : code == 413 ? "Payload Too Large" : "Error";
@@ -144,7 +145,7 @@ namespace FenvaRia.ApexWatch.Connections
                           "Connection: close\r\n\r\n";
             byte[] h = System.Text.Encoding.ASCII.GetBytes(head);
             await stream.WriteAsync(h, 0, h.Length).ConfigureAwait(false);
-            if (body.Length > 0) await stream.WriteAsync(body, 0, body.Length).ConfigureAwait(false);
+            if (body.Length > 0 && !headersOnly) await stream.WriteAsync(body, 0, body.Length).ConfigureAwait(false);
             await stream.FlushAsync().ConfigureAwait(false);
         }
     }

@@ -150,8 +150,9 @@ namespace FenvaRia.ApexWatch.Core
             color = Colors.White;
             if (string.IsNullOrWhiteSpace(text)) return false;
             var t = text.Trim();
-            // A leading "#" is added when missing, so "FF0000" parses as a hex color.
-            if (!t.StartsWith("#", StringComparison.Ordinal)) t = "#" + t;
+            // A leading "#" is added to bare hex digits, so "FF0000" parses as a hex color and
+            // a named color such as "Red" is left as it is.
+            if (!t.StartsWith("#", StringComparison.Ordinal) && Array.TrueForAll(t.ToCharArray(), Uri.IsHexDigit)) t = "#" + t;
             try
             {
                 var c = ColorConverter.ConvertFromString(t);

@@ -21,6 +21,8 @@ namespace FenvaRia.ApexWatch.Core
         private volatile string _sessionsFolder;
         private readonly object _sync = new object();
         private List<KcalEntry> _entries = new List<KcalEntry>();
+        /// <summary>Set while the history file exists but could not be read, so Save does not overwrite it.</summary>
+        private volatile bool _unreadable;
 
         // Daily total cached (invalidated on mutation).
         private double _todayCache;
@@ -78,6 +80,7 @@ namespace FenvaRia.ApexWatch.Core
                 // Capture the path once (like Save does) so entries are never read from one
                 // player's file after a switch.
                 string path = FilePath;
+                _unreadable = false;
                 // A missing file is not an error. It means the player has no history yet, so they
                 // start with an empty list.
                 if (!File.Exists(path)) { lock (_sync) { _entries = new List<KcalEntry>(); _todayCacheDate = DateTime.MinValue; } return; }
@@ -91,7 +94,7 @@ namespace FenvaRia.ApexWatch.Core
                     _todayCacheDate = DateTime.MinValue;
                 }
             }
-            catch (Exception ex) { PluginLog.Warn("Calorie history not readable: " + ex.Message); }
+            catch (Exception ex) { _unreadable = true; PluginLog.Warn("Calorie history not readable: " + ex.Message); }
         }
 
         public List<KcalEntry> Snapshot()
@@ -251,6 +254,7 @@ namespace FenvaRia.ApexWatch.Core
                 // Data and path are captured together under the lock so one player's entries are
                 // never written to another player's file. Entries are saved oldest first.
                 lock (_sync) { data = _entries.OrderBy(e => e.StartLocal).ToList(); path = _filePath; }
+                if (_unreadable) { PluginLog.Warn("Calorie history not saved: the file could not be read."); return; }
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 // Writing to a temporary file first leaves the existing history untouched if
                 // serialization or the write fails.

@@ -16,6 +16,7 @@ namespace FenvaRia.ApexWatch.UI
         private readonly ApexWatchPlugin _plugin;
         private SettingsPage _page;
         private string _builtLanguage;
+        private string _builtProfileId;
         /// <summary>
         /// Guards against subscribing twice when Loaded fires more than once, and against
         /// unsubscribing when not subscribed.
@@ -32,21 +33,22 @@ namespace FenvaRia.ApexWatch.UI
         }
 
         /// <summary>
-        /// Replaces the whole page and records the language it was built in, keeping the tab the
-        /// user was on.
+        /// Replaces the whole page and records the language and profile it was built for, keeping
+        /// the tab the user was on.
         /// </summary>
         private void BuildPage(int tab)
         {
             _page = new SettingsPage(_plugin) { SelectedTab = tab };
             Content = _page;
             _builtLanguage = Loc.Current;
+            _builtProfileId = _plugin.ActiveProfile?.Id;
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Changes made while unloaded were not observed, so the page is rebuilt if the
-            // language moved on meanwhile.
-            if (_builtLanguage != Loc.Current)
+            // language or the active profile moved on meanwhile.
+            if (_builtLanguage != Loc.Current || _builtProfileId != _plugin.ActiveProfile?.Id)
                 BuildPage(_page?.SelectedTab ?? 0);
 
             if (_subscribed)

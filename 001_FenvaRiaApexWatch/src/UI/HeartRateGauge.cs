@@ -99,7 +99,8 @@ namespace FenvaRia.ApexWatch.UI
             var zLo = new double[5]; var zHi = new double[5];
             for (int i = 0; i < 5; i++)
             {
-                // Entry 0 of the zone list is the zone 2 threshold, so zone i starts at entry i
+                // Entry i of the zone list is the lower bound of zone i+1, as in
+                // HeartRateZones.Compute, so zone i starts at entry i (zone 1 at the floor above)
                 // and ends at entry i+1, and the last zone ends at max HR.
                 zLo[i] = i > 0 && i < _zones.Count ? _zones[i].MinBpm : z1Floor;
                 zHi[i] = i + 1 < _zones.Count ? _zones[i + 1].MinBpm : _maxHr;
