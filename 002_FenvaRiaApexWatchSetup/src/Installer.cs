@@ -190,9 +190,9 @@ namespace FenvaRia.ApexWatch.Setup
                     File.Move(staged, dest);
                     return;
                 }
-                catch (IOException) when (attempt < 10)
+                catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException) && attempt < 10)
                 {
-                    Thread.Sleep(1000);          // file still in use — try again
+                    Thread.Sleep(1000);          // file still in use or loaded — try again
                 }
             }
         }

@@ -164,8 +164,9 @@ namespace FenvaRia.ApexWatch.Setup
             _page2 = new Control[] { _folderLabel, _folder, _browse, _status, _firewall, _startSimHub,
                 _install, _uninstall, _log };
             // Escape triggers Close, which is disabled while busy, so a running job cannot be left
-            // by that key.
+            // by that key; the title-bar close and Alt+F4 are refused while busy too.
             CancelButton = _close;
+            FormClosing += (s, e) => { if (_busy && e.CloseReason == CloseReason.UserClosing) e.Cancel = true; };
             ShowPage(1);
             FillLanguages(Localizer.Current);   // before ApplyTexts, which reads Localizer.Current
             ApplyTexts();
