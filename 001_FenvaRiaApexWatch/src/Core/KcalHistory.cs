@@ -249,12 +249,12 @@ namespace FenvaRia.ApexWatch.Core
         {
             try
             {
+                if (_unreadable) { PluginLog.Warn("Calorie history not saved: the file could not be read."); return; }
                 List<KcalEntry> data;
                 string path;
                 // Data and path are captured together under the lock so one player's entries are
                 // never written to another player's file. Entries are saved oldest first.
                 lock (_sync) { data = _entries.OrderBy(e => e.StartLocal).ToList(); path = _filePath; }
-                if (_unreadable) { PluginLog.Warn("Calorie history not saved: the file could not be read."); return; }
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 // Writing to a temporary file first leaves the existing history untouched if
                 // serialization or the write fails.
