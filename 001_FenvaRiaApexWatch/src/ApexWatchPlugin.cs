@@ -672,7 +672,7 @@ namespace FenvaRia.ApexWatch
             });
             // Five zones are exposed as properties; ZoneAt returns null for indexes beyond the
             // current array, giving empty name, 0 bpm and the default colour.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < HeartRateZones.Count; i++)
             {
                 int index = i;
                 string prefix = "Zone" + (i + 1);

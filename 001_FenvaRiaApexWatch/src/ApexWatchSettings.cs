@@ -7,7 +7,7 @@ namespace FenvaRia.ApexWatch
 {
     public class ApexWatchSettings
     {
-        public string Language { get; set; } = "auto";
+        public string Language { get; set; } = Loc.Auto;
 
         public long InstallerLanguageStamp { get; set; } = 0;
 
@@ -110,9 +110,9 @@ namespace FenvaRia.ApexWatch
 
         public ulong BleAddress { get; set; }
 
-        public int TcpPort { get; set; } = 47811;
+        public int TcpPort { get; set; } = WvProtocol.DefaultTcpPort;
 
-        public int DiscoveryPort { get; set; } = 47810;
+        public int DiscoveryPort { get; set; } = WvProtocol.DefaultDiscoveryPort;
 
         public string BleDeviceName { get; set; } = "";
 
@@ -210,7 +210,7 @@ namespace FenvaRia.ApexWatch
         public void Normalize()
         {
             if (!Loc.IsValidSetting(Language))
-                Language = "auto";
+                Language = Loc.Auto;
 
             if (KcalSex != "F")
                 KcalSex = "M";
@@ -236,15 +236,15 @@ namespace FenvaRia.ApexWatch
                 KcalChartPeriod = 0;
 
             if (TcpPort < 1024 || TcpPort > 65535)
-                TcpPort = 47811;
+                TcpPort = WvProtocol.DefaultTcpPort;
 
             if (DiscoveryPort < 1024 || DiscoveryPort > 65535)
-                DiscoveryPort = 47810;
+                DiscoveryPort = WvProtocol.DefaultDiscoveryPort;
 
             // Keeps the two ports apart: if both are 47810, discovery moves to 47811, otherwise it
             // goes back to 47810.
             if (DiscoveryPort == TcpPort)
-                DiscoveryPort = TcpPort == 47810 ? 47811 : 47810;
+                DiscoveryPort = TcpPort == WvProtocol.DefaultDiscoveryPort ? WvProtocol.DefaultTcpPort : WvProtocol.DefaultDiscoveryPort;
 
             if (MaxHeartRate < 100 || MaxHeartRate > 230)
                 MaxHeartRate = 190;

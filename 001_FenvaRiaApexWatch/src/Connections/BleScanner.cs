@@ -174,7 +174,7 @@ namespace FenvaRia.ApexWatch.Connections
             {
                 // Only the company ID reserved for testing is examined. The payload needs at least
                 // 6 bytes: the two marker bytes then a 4-byte little-endian watch ID at offset 2.
-                if (md.CompanyId != 0xFFFF) continue;
+                if (md.CompanyId != WvProtocol.BleCompanyId) continue;
                 byte[] data;
                 CryptographicBuffer.CopyToByteArray(md.Data, out data);
                 if (data == null || data.Length < 6) continue;

@@ -72,7 +72,7 @@ namespace FenvaRia.ApexWatch.Connections
                 if (method == "GET" || method == "HEAD")
                 {
                     // GET and HEAD answer any path with the discovery JSON; HEAD gets its headers only.
-                    await RespondAsync(stream, 200, "{\"ok\":true,\"app\":\"ApexWatch\",\"proto\":" + 2 + "}", method == "HEAD").ConfigureAwait(false);
+                    await RespondAsync(stream, 200, "{\"ok\":true,\"app\":\"ApexWatch\",\"proto\":" + WvProtocol.Version + "}", method == "HEAD").ConfigureAwait(false);
                     return;
                 }
                 if (method == "OPTIONS")
@@ -81,7 +81,7 @@ namespace FenvaRia.ApexWatch.Connections
                     await RespondAsync(stream, 204, null).ConfigureAwait(false);
                     return;
                 }
-                bool isVitals = method == "POST" && reqTarget.StartsWith("/vitals", StringComparison.Ordinal);
+                bool isVitals = method == "POST" && reqTarget.StartsWith(ThirdPartyWatch.Path, StringComparison.Ordinal);
                 if (!isVitals)
                 {
                     await RespondAsync(stream, 404, "{\"ok\":false,\"err\":\"path\"}").ConfigureAwait(false);

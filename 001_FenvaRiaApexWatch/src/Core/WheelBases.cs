@@ -81,7 +81,7 @@ namespace FenvaRia.ApexWatch.Core
             new WheelBase("Thrustmaster TS-XW", 6.4, false),
             new WheelBase("Thrustmaster TX", 3.9, false),
             new WheelBase("VRS DirectForce Pro", 20, false),
-            new WheelBase("custom", 0, true),
+            new WheelBase(CustomId, 0, true),
         };
 
         /// <summary>

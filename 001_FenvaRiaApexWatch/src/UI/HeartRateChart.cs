@@ -106,7 +106,7 @@ namespace FenvaRia.ApexWatch.UI
         public void SetZones(IList<HeartRateZoneSetting> zones)
         {
             // Exactly five zones are required, because the bands index _zones[0..4].
-            _zones = zones != null && zones.Count == 5 ? zones : HeartRateZones.CreateDefault(190);
+            _zones = zones != null && zones.Count == HeartRateZones.Count ? zones : HeartRateZones.CreateDefault(190);
             BuildZoneBrushes();
             Invalidate();
         }
@@ -540,10 +540,10 @@ namespace FenvaRia.ApexWatch.UI
 
             // zone bands and labels
             dc.PushClip(new RectangleGeometry(plot));
-            for (int zone = 1; zone <= 5; zone++)
+            for (int zone = 1; zone <= HeartRateZones.Count; zone++)
             {
                 double lo = zone == 1 ? _yMin : _zones[zone - 1].MinBpm;
-                double hi = zone < 5 ? _zones[zone].MinBpm : _yMax;
+                double hi = zone < HeartRateZones.Count ? _zones[zone].MinBpm : _yMax;
                 lo = Math.Max(lo, _yMin);
                 hi = Math.Min(hi, _yMax);
                 if (hi <= lo) continue;

@@ -96,8 +96,8 @@ namespace FenvaRia.ApexWatch.UI
             // Zone 1 gets no configured floor, so it mirrors the zone 2 to zone 3 width below zone
             // 2, at least 10 wide and never under 30 BPM. Example: 95 and 114 give a floor of 76.
             double z1Floor = Math.Max(30, z2 - Math.Max(10, z3 - z2));
-            var zLo = new double[5]; var zHi = new double[5];
-            for (int i = 0; i < 5; i++)
+            var zLo = new double[HeartRateZones.Count]; var zHi = new double[HeartRateZones.Count];
+            for (int i = 0; i < HeartRateZones.Count; i++)
             {
                 // Entry i of the zone list is the lower bound of zone i+1, as in
                 // HeartRateZones.Compute, so zone i starts at entry i (zone 1 at the floor above)
@@ -113,11 +113,11 @@ namespace FenvaRia.ApexWatch.UI
             {
                 if (v <= zLo[0]) return 150;
                 // The last zone absorbs values above max HR, clamped to the segment's end.
-                for (int i = 0; i < 5; i++) if (v < zHi[i] || i == 4)
+                for (int i = 0; i < HeartRateZones.Count; i++) if (v < zHi[i] || i == HeartRateZones.Count - 1)
                     return 150 + seg * (i + Math.Max(0, Math.Min(1, (v - zLo[i]) / Math.Max(1, zHi[i] - zLo[i]))));
                 return 390;
             };
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < HeartRateZones.Count; i++)
                 DrawArc(dc, cx, cy, r, 150 + seg * i + 1, 150 + seg * (i + 1) - 1,
                     new Pen(B(WithAlpha(ZoneColor(i), 70)), 14));
             if (_hr > 0)

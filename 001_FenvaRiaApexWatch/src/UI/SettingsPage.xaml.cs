@@ -43,7 +43,7 @@ namespace FenvaRia.ApexWatch.UI
             DataContext = _vm;
 
             // Loghino della marca in apertura pagina (res\ApexWatch.Logo.png)
-            LogoImage.Source = AppImages.Load("ApexWatch.Logo.png");
+            LogoImage.Source = AppImages.Load(AppImages.Logo);
 
             // Titolo localizzato del comando che mostra/nasconde il mirino
             ToggleOverlayEditor.FriendlyName = Loc.T("ov_toggle_action");

@@ -101,7 +101,7 @@ namespace FenvaRia.ApexWatch.UI
         {
             // Exactly five zones are required; anything else falls back to the defaults for a
             // maximum of 190 bpm.
-            _zones = zones != null && zones.Count == 5 ? zones : HeartRateZones.CreateDefault(190);
+            _zones = zones != null && zones.Count == HeartRateZones.Count ? zones : HeartRateZones.CreateDefault(190);
             BuildZoneBrushes();
             _lapCacheIndex = int.MinValue;
             InvalidateVisual();
