@@ -191,7 +191,7 @@ namespace FenvaRia.ApexWatch.Setup
             // Close shares its row with Next on page 1 and with the action buttons on page 2.
             _close.Location = page == 1 ? new Point(484, 604) : new Point(484, 454);
             // Enter triggers Next on page 1 and Install on page 2.
-            AcceptButton = page == 1 ? (IButtonControl)_next : (IButtonControl)_install;
+            AcceptButton = page == 1 ? _next : _install;
             UpdateStatus();
         }
 

@@ -514,8 +514,8 @@ namespace FenvaRia.ApexWatch.UI
             Color fg = ForegroundColor();
             var fgBrush = Frozen(new SolidColorBrush(fg));
             var fgDim = Frozen(new SolidColorBrush(Color.FromArgb(176, fg.R, fg.G, fg.B)));
-            var gridPen = Frozen(new Pen(Frozen(new SolidColorBrush(Color.FromArgb(34, fg.R, fg.G, fg.B))), 1) { });
-            var framePen = Frozen(new Pen(Frozen(new SolidColorBrush(Color.FromArgb(64, fg.R, fg.G, fg.B))), 1) { });
+            var gridPen = Frozen(new Pen(Frozen(new SolidColorBrush(Color.FromArgb(34, fg.R, fg.G, fg.B))), 1));
+            var framePen = Frozen(new Pen(Frozen(new SolidColorBrush(Color.FromArgb(64, fg.R, fg.G, fg.B))), 1));
             var sepPen = Frozen(new Pen(Frozen(new SolidColorBrush(Color.FromArgb(128, fg.R, fg.G, fg.B))), 1) { DashStyle = DashStyles.Dash });
 
             DpiScale dpiInfo = VisualTreeHelper.GetDpi(this);
@@ -672,7 +672,7 @@ namespace FenvaRia.ApexWatch.UI
             // tooltip
             string text = Loc.T("lap_abbr") + _data.Lap[_cursor] + "  ·  " + FormatTime(t) + "  ·  "
                 + (hr > 0 ? hr.ToString() : "--") + " " + Loc.T("bpm");
-            FormattedText tip = Text(text, MarginRight, Brushes.White, true, dpi);
+            FormattedText tip = Text(text, 12, Brushes.White, true, dpi);
             double tw = tip.Width + 14;
             double th = tip.Height + 6;
             double tx = x + 10;

@@ -345,9 +345,9 @@ namespace FenvaRia.ApexWatch.UI
             else parts.Add(Loc.T("hr_unavailable_lc"));
             // Speed and lap position use the invariant culture so the numbers stay fixed-format
             // whatever the UI language.
-            parts.Add(Math.Round((double)d.Speed[index]).ToString(CultureInfo.InvariantCulture) + " km/h");
+            parts.Add(Math.Round(d.Speed[index]).ToString(CultureInfo.InvariantCulture) + " km/h");
             // Position is a lap fraction, so 0.473 is shown as 47.
-            parts.Add(Loc.F("lap_pos_fmt", Math.Round((double)(d.Pos[index] * 100)).ToString(CultureInfo.InvariantCulture)));
+            parts.Add(Loc.F("lap_pos_fmt", Math.Round(d.Pos[index] * 100).ToString(CultureInfo.InvariantCulture)));
             if (d.Pit[index] != 0) parts.Add(Loc.T("in_pit"));
             CursorText.Text = string.Join("   ·   ", parts);
         }

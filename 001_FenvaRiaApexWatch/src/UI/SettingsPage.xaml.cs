@@ -29,7 +29,7 @@ namespace FenvaRia.ApexWatch.UI
         {
             InitializeComponent();
             // Anteprima del loghino stream
-            StreamLogoPreview.Source = (ImageSource)StreamLogoWindow.Logo;
+            StreamLogoPreview.Source = StreamLogoWindow.Logo;
         }
 
         /// <summary>
@@ -206,7 +206,7 @@ namespace FenvaRia.ApexWatch.UI
         {
             // Only Return commits the value; every other key is left to normal typing. Pushing the
             // binding makes the value apply now rather than when the box loses focus.
-            if (e.Key != System.Windows.Input.Key.Return && e.Key != System.Windows.Input.Key.Return) return;
+            if (e.Key != Key.Return) return;
             (sender as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             e.Handled = true;
         }

@@ -311,7 +311,7 @@ namespace FenvaRia.ApexWatch.UI
 
             var points = new List<Point>();
             var keys = new List<double>();
-            double x = 0, y = 0, prevT = 0;
+            double x = 0, y = 0;
             double prevTh = double.NaN;
             double traveled = 0.0;
             var cumulative = new List<double>();
