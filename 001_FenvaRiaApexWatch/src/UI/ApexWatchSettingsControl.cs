@@ -54,8 +54,8 @@ namespace FenvaRia.ApexWatch.UI
             if (_subscribed)
                 return;
 
-            Loc.LanguageChanged += OnLanguageChanged;
-            _plugin.ProfileChanged += OnLanguageChanged;
+            Loc.LanguageChanged += OnLanguageOrProfileChanged;
+            _plugin.ProfileChanged += OnLanguageOrProfileChanged;
             _subscribed = true;
         }
 
@@ -66,16 +66,15 @@ namespace FenvaRia.ApexWatch.UI
 
             // Unsubscribing on Unloaded stops the static Loc event from keeping this control
             // alive.
-            Loc.LanguageChanged -= OnLanguageChanged;
-            _plugin.ProfileChanged -= OnLanguageChanged;
+            Loc.LanguageChanged -= OnLanguageOrProfileChanged;
+            _plugin.ProfileChanged -= OnLanguageOrProfileChanged;
             _subscribed = false;
         }
 
         /// <summary>
-        /// Also handles profile changes. Events may arrive off the UI thread, so the rebuild is
-        /// queued on the dispatcher.
+        /// Events may arrive off the UI thread, so the rebuild is queued on the dispatcher.
         /// </summary>
-        private void OnLanguageChanged()
+        private void OnLanguageOrProfileChanged()
         {
             Dispatcher.BeginInvoke(new System.Action(() =>
             {

@@ -334,9 +334,9 @@ namespace FenvaRia.ApexWatch.UI
                         currentZone = HeartRateZones.Compute(_zones, (int)Math.Round(point.Hr));
                         if (seriesPoints.Count == 1)
                         {
-                            Point yA = new Point(lastX - 1, BpmToY(point.Hr, plot));
-                            Point yB = new Point(lastX + 1, BpmToY(point.Hr, plot));
-                            buckets[currentZone].Add(new List<Point> { yA, yB });
+                            Point left = new Point(lastX - 1, BpmToY(point.Hr, plot));
+                            Point right = new Point(lastX + 1, BpmToY(point.Hr, plot));
+                            buckets[currentZone].Add(new List<Point> { left, right });
                         }
                         // Reset to -1 so the first kept piece always opens a new figure that
                         // starts at the seed vertex.

@@ -63,7 +63,7 @@ namespace FenvaRia.ApexWatch.UI
         }
 
         private static Color WithAlpha(Color c, byte a) { return Color.FromArgb(a, c.R, c.G, c.B); }
-        private static SolidColorBrush B(Color c) { var b = new SolidColorBrush(c); b.Freeze(); return b; }
+        private static SolidColorBrush BrushOf(Color c) { var b = new SolidColorBrush(c); b.Freeze(); return b; }
         private Color ZoneColor(int i)
         {
             return i >= 0 && i < _zones.Count
@@ -71,10 +71,10 @@ namespace FenvaRia.ApexWatch.UI
                 : Idle;
         }
 
-        private FormattedText Ft(string s, double size, Color c, FontFamily f, FontWeight w)
+        private FormattedText Text(string s, double size, Color c, FontFamily f, FontWeight w)
         {
             return new FormattedText(s ?? "", CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-                new Typeface(f, FontStyles.Normal, w, FontStretches.Normal), size, B(c), VisualTreeHelper.GetDpi(this).PixelsPerDip);
+                new Typeface(f, FontStyles.Normal, w, FontStretches.Normal), size, BrushOf(c), VisualTreeHelper.GetDpi(this).PixelsPerDip);
         }
 
         protected override void OnRender(DrawingContext dc)
@@ -119,10 +119,10 @@ namespace FenvaRia.ApexWatch.UI
             };
             for (int i = 0; i < HeartRateZones.Count; i++)
                 DrawArc(dc, cx, cy, r, 150 + seg * i + 1, 150 + seg * (i + 1) - 1,
-                    new Pen(B(WithAlpha(ZoneColor(i), 70)), 14));
+                    new Pen(BrushOf(WithAlpha(ZoneColor(i), 70)), 14));
             if (_hr > 0)
-                DrawArc(dc, cx, cy, r, 150, Math.Max(152, mapAngle(_hr)), new Pen(B(_color), 14));
-            var tickPen = new Pen(B(WithAlpha(txt, 51)), 1); tickPen.Freeze();
+                DrawArc(dc, cx, cy, r, 150, Math.Max(152, mapAngle(_hr)), new Pen(BrushOf(_color), 14));
+            var tickPen = new Pen(BrushOf(WithAlpha(txt, 51)), 1); tickPen.Freeze();
             for (int i = 0; i <= 24; i++)
             {
                 // 25 ticks over the 240 degree sweep, 10 degrees apart; every fourth is longer.
@@ -131,19 +131,19 @@ namespace FenvaRia.ApexWatch.UI
                 dc.DrawLine(tickPen, new Point(cx + r1 * Math.Cos(a), cy + r1 * Math.Sin(a)), new Point(cx + r2 * Math.Cos(a), cy + r2 * Math.Sin(a)));
             }
             string n = _hr > 0 ? _hr.ToString(CultureInfo.InvariantCulture) : "--";
-            var num = Ft(n, Math.Min(78, r * 0.62), _hr > 0 ? txt : WithAlpha(txt, 110), display, FontWeights.Bold);
+            var num = Text(n, Math.Min(78, r * 0.62), _hr > 0 ? txt : WithAlpha(txt, 110), display, FontWeights.Bold);
             dc.DrawText(num, new Point(cx - num.Width / 2, cy - num.Height / 2 - 6));
-            var bpm = Ft("BPM", 14, Accent, body, FontWeights.SemiBold);
+            var bpm = Text("BPM", 14, Accent, body, FontWeights.SemiBold);
             dc.DrawText(bpm, new Point(cx - bpm.Width / 2, cy + num.Height / 2 - 8));
             string zoneText = _hr > 0 && _zone > 0
                 ? Loc.F("hr_zone_fmt", _zone) + " · " + _zoneName.ToUpper(Loc.Culture)
                 : _zoneName;
-            var zone = Ft(zoneText, 15, _hr > 0 ? _color : WithAlpha(txt, 150), body, FontWeights.SemiBold);
+            var zone = Text(zoneText, 15, _hr > 0 ? _color : WithAlpha(txt, 150), body, FontWeights.SemiBold);
             zone.MaxTextWidth = Math.Max(10, W - 8); zone.MaxLineCount = 1; zone.Trimming = TextTrimming.CharacterEllipsis;
             dc.DrawText(zone, new Point(cx - Math.Min(zone.Width, W - 8) / 2, cy + r * 0.62));
             if (_subtitle.Length > 0)
             {
-                var sub = Ft(_subtitle, 13, WithAlpha(txt, 150), body, FontWeights.Normal);
+                var sub = Text(_subtitle, 13, WithAlpha(txt, 150), body, FontWeights.Normal);
                 dc.DrawText(sub, new Point(cx - sub.Width / 2, Math.Min(H - sub.Height - 2, cy + r * 0.62 + 24)));
             }
         }

@@ -133,12 +133,12 @@ namespace FenvaRia.ApexWatch.UI
             var step = NiceStep(max / 4.0);
             // The scale top is max rounded up to a whole step, e.g. max 730 gives step 200 and top
             // 800.
-            var top5 = System.Math.Ceiling(max / step) * step;
+            var scaleTop = System.Math.Ceiling(max / step) * step;
             // The 0.001 allowance keeps the top gridline when repeated additions land just above
-            // top5.
-            for (var v = 0.0; v <= top5 + 0.001; v += step)
+            // scaleTop.
+            for (var v = 0.0; v <= scaleTop + 0.001; v += step)
             {
-                var y = _plot.Bottom - v / top5 * _plot.Height;
+                var y = _plot.Bottom - v / scaleTop * _plot.Height;
                 dc.DrawLine(gridPen, new Point(_plot.Left, y), new Point(_plot.Right, y));
                 var label = Text(v.ToString("N0", Loc.Culture), 10.5, muted, false, dpi);
                 dc.DrawText(label, new Point(_plot.Left - label.Width - 6, y - label.Height / 2));
@@ -167,7 +167,7 @@ namespace FenvaRia.ApexWatch.UI
                 if (bar.Value > 0)
                 {
                     // Bars are at least 1.5 px tall, so very small values still show.
-                    var bh = System.Math.Max(1.5, bar.Value / top5 * _plot.Height);
+                    var bh = System.Math.Max(1.5, bar.Value / scaleTop * _plot.Height);
                     var rect = new Rect(cx - barW / 2, _plot.Bottom - bh, barW, bh);
                     var color = i == _hover ? hot
                         : (bar.IsCurrent ? solidCurrent : solid);
@@ -185,12 +185,12 @@ namespace FenvaRia.ApexWatch.UI
             }
 
             // Tooltip di hover (o, in assenza di hover, sul valore massimo).
-            var info = _hover >= 0 ? _hover
+            var tipIndex = _hover >= 0 ? _hover
                 : _bars.FindIndex(b => System.Math.Abs(b.Value - max) < 0.0001);
-            if (info >= 0)
+            if (tipIndex >= 0)
             {
-                var bar = _bars[info];
-                var cx = _plot.Left + slot * (info + 0.5);
+                var bar = _bars[tipIndex];
+                var cx = _plot.Left + slot * (tipIndex + 0.5);
                 var tip = Text(bar.Tooltip + "  ·  " + bar.Value.ToString("N0", Loc.Culture) + " kcal",
                     12, new SolidColorBrush(fg), true, dpi);
                 // Keeps the tooltip box inside the plot on the left and inside the control on the

@@ -274,17 +274,17 @@ namespace FenvaRia.ApexWatch.UI
         private bool BuildReconstructed()
         {
             var data = _data;
-            int attitudes = 0;
+            int yawSamples = 0;
             double yawMin = double.MaxValue, yawMax = double.MinValue, maxAbs = 0.0;
             foreach (float v in data.Yaw)
             {
                 if (float.IsNaN(v)) continue;
-                attitudes++;
+                yawSamples++;
                 if (v < yawMin) yawMin = v;
                 if (v > yawMax) yawMax = v;
                 maxAbs = Math.Max(maxAbs, Math.Abs(v));
             }
-            if (attitudes < 40 || yawMax - yawMin < 0.5) return false;
+            if (yawSamples < 40 || yawMax - yawMin < 0.5) return false;
 
             // L'unità del yaw la tradisce l'ampiezza: gradi, oppure radianti se è in ±π.
             double toRad = maxAbs <= 3.3 ? 1.0 : Math.PI / 180.0;
@@ -294,17 +294,17 @@ namespace FenvaRia.ApexWatch.UI
             {
                 if (s.Partial || s.EndIndex - s.StartIndex < 40) continue;
                 bool driving = true;
-                int attituded = 0;
+                int lapYawSamples = 0;
                 float lo = 1f, hi = 0f;
                 for (int i = s.StartIndex; i <= s.EndIndex; i++)
                 {
                     if (data.Pit[i] != 0) { driving = false; break; }
-                    if (!float.IsNaN(data.Yaw[i])) attituded++;
+                    if (!float.IsNaN(data.Yaw[i])) lapYawSamples++;
                     lo = Math.Min(lo, data.Pos[i]);
                     hi = Math.Max(hi, data.Pos[i]);
                 }
                 int samples = s.EndIndex - s.StartIndex + 1;
-                if (!driving || attituded < samples * 0.9 || lo > 0.08 || hi < 0.92) continue;
+                if (!driving || lapYawSamples < samples * 0.9 || lo > 0.08 || hi < 0.92) continue;
                 if (best == null || s.DurationSec < best.DurationSec) best = s;
             }
             if (best == null) return false;
