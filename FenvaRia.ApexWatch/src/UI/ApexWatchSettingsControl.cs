@@ -76,11 +76,7 @@ namespace FenvaRia.ApexWatch.UI
         /// </summary>
         private void OnLanguageOrProfileChanged()
         {
-            Dispatcher.BeginInvoke(new System.Action(() =>
-            {
-                int tab = _page?.SelectedTab ?? 0;
-                BuildPage(tab);
-            }));
+            Dispatcher.BeginInvoke(new System.Action(() => BuildPage(_page?.SelectedTab ?? 0)));
         }
     }
 }
